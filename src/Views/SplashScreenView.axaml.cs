@@ -1,0 +1,47 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.ReactiveUI;
+using Avalonia.Markup.Xaml;
+using System.Reactive;
+using System.Threading.Tasks;
+using ReactiveUI;
+using BeldeBex.ViewModels;
+using BeldeBex.UI.Dialogs;
+using BeldeBex.UI.ViewModels;
+
+namespace BeldeBex.Views
+{
+    public class SplashScreenView : ReactiveUserControl<SplashScreenViewModel>
+    {
+        public SplashScreenView()
+        {
+            // Creates its own view model so ShowDialog exists once activation registers the
+            // handler.
+            DataContext = new SplashScreenViewModel();
+            this.WhenActivated(disposables =>
+            {
+                // Registration ends with deactivation; a dialog raised before activation has no
+                // handler here.
+                disposables(ViewModel!.ShowDialog.RegisterHandler(DoShowDialogAsync));
+            });
+            InitializeComponent();
+        }
+        private async Task DoShowDialogAsync(InteractionContext<MessageDialogViewModel, Unit> interaction)
+        {
+            var dialog = new MessageDialog();
+            dialog.DataContext = interaction.Input;
+
+            // Awaits the modal dialog on the main window before completing the interaction.
+            await dialog.ShowDialog(((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow);
+            interaction.SetOutput(Unit.Default);
+        }
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+            {
+                AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}
