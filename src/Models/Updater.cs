@@ -228,7 +228,7 @@ namespace BeldeBex.Models
                     _cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                     var path = Path.Combine(DownloadDirectory, file.Path)
-                                   .Replace('/', '\\');
+                                   .Replace('/', Path.DirectorySeparatorChar);
 
                     // A path that resolves outside the directory, such as "../x.dll", stops the
                     // run before any file is touched.

@@ -150,7 +150,7 @@ public class SplashScreenViewModel : ViewModelBase
 
     private async Task _VerifyUpdate()
     {
-        Message = "Checking for updates...";
+        Message = LocalizationConverter.Convert("splashScreen.checkingUpdates");
         
         var su = new SelfUpdater(Access.Get<string>("VersionUrl"));
         try

@@ -27,7 +27,7 @@ namespace BeldeBex.Views
             });
             InitializeComponent();
         }
-        private async Task DoShowDialogAsync(InteractionContext<MessageDialogViewModel, Unit> interaction)
+        private async Task DoShowDialogAsync(IInteractionContext<MessageDialogViewModel, Unit> interaction)
         {
             var dialog = new MessageDialog();
             dialog.DataContext = interaction.Input;

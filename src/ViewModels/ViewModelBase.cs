@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace BeldeBex.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}
