@@ -14,7 +14,7 @@ namespace BeldeBex.Models
         private static readonly JsonValues _values = new JsonValues();
 
         public static string DataFolderPath { get; } =
-            Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BeldeBex");
+            Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BeldeBex");
         /// <summary>
         /// Shared by every JSON read: names are case-insensitive and enums are read as strings.
         /// </summary>
