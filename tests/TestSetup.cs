@@ -7,10 +7,12 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using BeldeBex.ViewModels;
+using MySqlConnector;
 using BeldeBex.Views;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(BeldeBex.Tests.TestSetup))]
@@ -39,6 +41,8 @@ public static class TestSetup
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Join(Home, ".config"));
         Environment.SetEnvironmentVariable("PATH", $"{Path.Join(Repo, "stubs", "bin")}:{Environment.GetEnvironmentVariable("PATH")}");
 
+        Directory.CreateDirectory(Path.Join(Home, ".steam"));
+        File.CreateSymbolicLink(Path.Join(Home, ".steam", "steam"), Path.Join(Repo, "stubs", "steam"));
         Process.Start("cp", new[] { "-r", Path.Join(Repo, "stubs", "data"), Data })!.WaitForExit();
         string access = File.ReadAllText(Path.Join(Data, "access.json")).Replace(":8480", $":{HttpPort}").Replace("2303", "12303");
         File.WriteAllText(Path.Join(Data, "access.json"), access);
@@ -96,6 +100,24 @@ public static class TestSetup
             }
         }
         throw new TimeoutException("The launcher did not get there.");
+    }
+
+    /// <summary>
+    /// The dialog the launcher shows over its main window, once it shows one.
+    /// </summary>
+    public static Task<T> Dialog<T>(Window window) where T : Window
+    {
+        return Until(() => window.OwnedWindows.OfType<T>().LastOrDefault());
+    }
+
+    /// <summary>
+    /// Runs SQL on the whitelist database that access.json names.
+    /// </summary>
+    public static void Database(string sql)
+    {
+        using var connection = new MySqlConnection("Server=127.0.0.1;UserID=beldebex;Password=beldebex;Database=beldebex");
+        connection.Open();
+        new MySqlCommand(sql, connection).ExecuteNonQuery();
     }
 
     private static bool _IsListening()

@@ -39,7 +39,7 @@ public class SplashScreenViewModel : ViewModelBase
         set => this.RaiseAndSetIfChanged(ref _progress, value);
     }
     
-    public Interaction<MessageDialogViewModel, Unit> ShowDialog { get; } = new();
+    public Interaction<MessageDialogViewModel, Unit> ShowDialog { get; } = new(RxApp.MainThreadScheduler);
     
     public SplashScreenViewModel()
     {

@@ -19,12 +19,9 @@ namespace BeldeBex.Views
             // Creates its own view model so ShowDialog exists once activation registers the
             // handler.
             DataContext = new SplashScreenViewModel();
-            this.WhenActivated(disposables =>
-            {
-                // Registration ends with deactivation; a dialog raised before activation has no
-                // handler here.
-                disposables(ViewModel!.ShowDialog.RegisterHandler(DoShowDialogAsync));
-            });
+            // Registered at once: the boot starts with the view model and can raise a dialog
+            // before this view is activated.
+            ViewModel!.ShowDialog.RegisterHandler(DoShowDialogAsync);
             InitializeComponent();
         }
         private async Task DoShowDialogAsync(IInteractionContext<MessageDialogViewModel, Unit> interaction)
