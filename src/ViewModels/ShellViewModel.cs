@@ -33,7 +33,7 @@ namespace BeldeBex.ViewModels
         private void _NavigateToHome()
         {
             // Guards against pushing a second copy of the current page onto the navigation stack.
-            if (Router.CurrentViewModel is HomeViewModel)
+            if (Router.GetCurrentViewModel() is HomeViewModel)
                 return;
 
             Router.Navigate.Execute(new HomeViewModel(this));
@@ -41,7 +41,7 @@ namespace BeldeBex.ViewModels
 
         private void _NavigateToSettings()
         {
-            if (Router.CurrentViewModel is SettingsViewModel)
+            if (Router.GetCurrentViewModel() is SettingsViewModel)
                 return;
             
             // Each visit creates a new SettingsViewModel, so the page reloads its values from
@@ -51,7 +51,7 @@ namespace BeldeBex.ViewModels
         
         private void _NavigateToUpdater()
         {
-            if (Router.CurrentViewModel is UpdaterViewModel)
+            if (Router.GetCurrentViewModel() is UpdaterViewModel)
                 return;
             
             Router.Navigate.Execute(new UpdaterViewModel(this));

@@ -13,7 +13,7 @@ namespace BeldeBex.ViewModels
     /// The modpack update page. Opened from Play it starts App.Updater; opened from the menu it
     /// shows the progress of the one that runs, if any.
     /// </summary>
-    public class UpdaterViewModel : ViewModelBase, IRoutableViewModel
+    public class UpdaterViewModel : ViewModelBase, IRoutableViewModel, IActivatableViewModel
     {
         #region UI Bindings
 
@@ -38,6 +38,7 @@ namespace BeldeBex.ViewModels
 
         #endregion
 
+        public ViewModelActivator Activator { get; } = new();
         public Interaction<MessageDialogViewModel, Unit> ShowDialog { get; } = new();
         public ReactiveCommand<Unit, Unit> Stop { get; }
 
@@ -63,15 +64,15 @@ namespace BeldeBex.ViewModels
         }
 
         /// <summary>
-        /// Creates App.Updater for the modpack and sets it going without awaiting its end, so the
-        /// caller can hook Finished.
+        /// Creates App.Updater for the modpack, so the caller can hook Finished, and sets it going
+        /// without awaiting its end once this page is shown, where its errors have a dialog.
         /// </summary>
         public Task _Start()
         {
-            App.Updater = new Updater(Settings.Get<string>("ModpackPath")!, Access.Get<string>("ModpackUrl")!);
-            App.Updater.ProgressChanged += _Updater_ProgressChanged;
-            App.Updater.Error += _Updater_Error;
-            App.Updater.StartAsync();
+            Updater updater = App.Updater = new Updater(Settings.Get<string>("ModpackPath")!, Access.Get<string>("ModpackUrl")!);
+            updater.ProgressChanged += _Updater_ProgressChanged;
+            updater.Error += _Updater_Error;
+            Activator.Activated.Take(1).Subscribe(_ => updater.StartAsync());
 
             return Task.CompletedTask;
         }
