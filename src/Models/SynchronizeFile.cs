@@ -17,7 +17,6 @@ namespace BeldeBex.Models
         public RemoteFile RemoteFile { get; }
 
         private bool _IsCompressed => RemoteFile.SizeCompressed != 0;
-        private string _DownloadPath => _IsCompressed ? LocalFile.Path + ".gz" : LocalFile.Path;
 
         public SynchronizeFile(LocalFile localFile, RemoteFile remoteFile)
         {
@@ -42,13 +41,14 @@ namespace BeldeBex.Models
         }
 
         /// <summary>
-        /// Fetches the file, or its ".gz" when it is stored compressed, making its folders.
+        /// Fetches the file, or its ".gz" when it is stored compressed, into LocalFile.Path, making
+        /// its folders.
         /// </summary>
         public async Task Download(HttpClientDownloadWithProgress client, string downloadUrl, CancellationToken token)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(LocalFile.Path)!);
             await client.DownloadAsync(Url.Combine(downloadUrl, RemoteFile.Path + (_IsCompressed ? ".gz" : "")),
-                _DownloadPath,
+                LocalFile.Path,
                 token);
         }
 
@@ -62,12 +62,14 @@ namespace BeldeBex.Models
                 return;
             }
 
-            await using (var compressed = new GZipStream(File.OpenRead(_DownloadPath), CompressionMode.Decompress))
+            string compressedPath = LocalFile.Path + ".gz";
+            File.Move(LocalFile.Path, compressedPath, true);
+            await using (var compressed = new GZipStream(File.OpenRead(compressedPath), CompressionMode.Decompress))
             await using (var file = File.Create(LocalFile.Path))
             {
                 await compressed.CopyToAsync(file);
             }
-            File.Delete(_DownloadPath);
+            File.Delete(compressedPath);
         }
 
         /// <summary>
