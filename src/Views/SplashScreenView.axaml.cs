@@ -16,12 +16,11 @@ namespace BeldeBex.Views
     {
         public SplashScreenView()
         {
-            // Creates its own view model so ShowDialog exists once activation registers the
-            // handler.
-            DataContext = new SplashScreenViewModel();
-            // Registered at once: the boot starts with the view model and can raise a dialog
-            // before this view is activated.
-            ViewModel!.ShowDialog.RegisterHandler(DoShowDialogAsync);
+            // Creates its own view model. Its boot starts at once and can raise a dialog before
+            // this view is activated, so the handler is registered right away.
+            var viewModel = new SplashScreenViewModel();
+            viewModel.ShowDialog.RegisterHandler(DoShowDialogAsync);
+            DataContext = viewModel;
             InitializeComponent();
         }
         private async Task DoShowDialogAsync(IInteractionContext<MessageDialogViewModel, Unit> interaction)
