@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using BeldeBex.Models;
@@ -30,6 +31,19 @@ public class BootTests
         Assert.Equal(File.ReadAllText(Path.Join(TestSetup.Data, "access.json")), File.ReadAllText(Path.Join(Settings.DataFolderPath, "access.json")));
         Assert.NotNull(splash.ViewModel!.Icon);
         Assert.Equal(100, splash.ViewModel.Progress);
+
+        // A failure that no step catches, here access.json missing on the server, shows the error.
+        string access = Path.Join(TestSetup.Data, "access.json");
+        File.Move(access, access + ".away");
+        try
+        {
+            var dialog = await TestSetup.Dialog<MessageDialog>(await TestSetup.StartLauncher());
+            Assert.Equal("Unexpected error", dialog.ViewModel!.Title);
+        }
+        finally
+        {
+            File.Move(access + ".away", access);
+        }
     }
 
     [AvaloniaFact]
@@ -54,10 +68,19 @@ public class BootTests
     {
         TestSetup.Database("DELETE FROM whitelist; DELETE FROM banlist; INSERT INTO whitelist (steamid) VALUES (1), (2); INSERT INTO banlist (steamid, reason) VALUES (2, 7);");
 
-        Settings.Set("SteamID", 2L);
-        await Settings.SaveAsync();
-        var banned = await TestSetup.Dialog<MessageDialog>(await TestSetup.StartLauncher());
-        Assert.Equal("You are banned from the server. Reason: 7", banned.ViewModel!.Message);
+        // The ban check also runs where the server rejects non-grouped columns beside COUNT.
+        Process.Start("mysql", new[] { "-e", "SET GLOBAL sql_mode = CONCAT(@@GLOBAL.sql_mode, ',ONLY_FULL_GROUP_BY')" })!.WaitForExit();
+        try
+        {
+            Settings.Set("SteamID", 2L);
+            await Settings.SaveAsync();
+            var banned = await TestSetup.Dialog<MessageDialog>(await TestSetup.StartLauncher());
+            Assert.Equal("You are banned from the server. Reason: 7", banned.ViewModel!.Message);
+        }
+        finally
+        {
+            Process.Start("mysql", new[] { "-e", "SET GLOBAL sql_mode = DEFAULT" })!.WaitForExit();
+        }
 
         Settings.Set("SteamID", 3L);
         await Settings.SaveAsync();

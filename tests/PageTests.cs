@@ -60,6 +60,8 @@ public class PageTests
         Directory.CreateDirectory(Game);
         Settings.Set<string?>("GamePath", null);
         Assert.Equal("Game folder not set", await _DialogTitle(window, () => home.StartGame.Execute().Subscribe()));
+        Settings.Set("GamePath", Path.Join(Game, "moved"));
+        Assert.Equal("No file named arma3_x64.exe", await _DialogTitle(window, () => home.StartGame.Execute().Subscribe()));
         Settings.Set("GamePath", Game);
         Assert.Equal("No file named arma3_x64.exe", await _DialogTitle(window, () => home.StartGame.Execute().Subscribe()));
         File.Copy(Path.Join(TestSetup.Repo, "stubs", "game", "arma3_x64.exe"), Path.Join(Game, "arma3_x64.exe"), true);

@@ -35,10 +35,19 @@ public class UpdaterTests
         File.WriteAllText(a, new string('x', original.Length));
         string modCpp = Path.Join(folder, "@mod_a", "mod.cpp");
         File.WriteAllText(modCpp, new string('x', File.ReadAllText(modCpp).Length));
-        var updater = new Updater(folder, $"{TestSetup.Url}/modpack");
-        Assert.True(await updater.StartAsync());
-        Assert.Equal(new[] { "@mod_a/addons/a.pbo" }, updater.FilesToDownload.Select(file => file.RemoteFile.Path));
-        Assert.Equal(original, File.ReadAllText(a));
+        // A read-only local file (immutable, as root may write any other) is only read.
+        System.Diagnostics.Process.Start("chattr", new[] { "+i", modCpp })!.WaitForExit();
+        try
+        {
+            var updater = new Updater(folder, $"{TestSetup.Url}/modpack");
+            Assert.True(await updater.StartAsync());
+            Assert.Equal(new[] { "@mod_a/addons/a.pbo" }, updater.FilesToDownload.Select(file => file.RemoteFile.Path));
+            Assert.Equal(original, File.ReadAllText(a));
+        }
+        finally
+        {
+            System.Diagnostics.Process.Start("chattr", new[] { "-i", modCpp })!.WaitForExit();
+        }
     }
 
     [Fact]

@@ -250,7 +250,7 @@ namespace BeldeBex.Models
                     }
                     else
                     {
-                        using var stream = new FileStream(path, FileMode.Open);
+                        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         local.Size = stream.Length;
                     }
 

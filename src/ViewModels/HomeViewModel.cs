@@ -188,8 +188,8 @@ namespace BeldeBex.ViewModels
             }
 
             // Exact file name match in the top folder only; subfolders are not searched. A path
-            // that is set but missing throws here.
-            if (!Directory.GetFiles(Settings.Get<string>("GamePath")!).Any(x => Path.GetFileName(x) == Models.Game.Get<string>("ExeName")))
+            // that is set but missing has no such file.
+            if (!Directory.Exists(Settings.Get<string>("GamePath")) || !Directory.GetFiles(Settings.Get<string>("GamePath")!).Any(x => Path.GetFileName(x) == Models.Game.Get<string>("ExeName")))
             {
                 var dialog = new MessageDialogViewModel();
                 dialog.Title = $"{UI.Converters.LocalizationConverter.Convert("home.noFileNamed")}{Models.Game.Get<string>("ExeName")}";
@@ -221,7 +221,8 @@ namespace BeldeBex.ViewModels
         {
             var shellViewModel = ((((IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!).MainWindow.DataContext as MainWindowViewModel)!.Child!.DataContext as ShellViewModel)!;
             // Navigates to a fresh HomeViewModel, which starts its own query timer; this one's
-            // timer keeps running.
+            // timer is released, as this page is not shown again.
+            _serverQueryTimer.Dispose();
             shellViewModel.Router.Navigate.Execute(new HomeViewModel(shellViewModel));
             Game.Start();
         }

@@ -54,11 +54,26 @@ public class SplashScreenViewModel : ViewModelBase
 
     private async Task _Main()
     {
-        await _LoadFiles();
-        await _UpdateBoot();
-        await _VerifyUpdate();
-        await _Whitelist();
-        await _Maintenance();
+        try
+        {
+            await _LoadFiles();
+            await _UpdateBoot();
+            await _VerifyUpdate();
+            await _Whitelist();
+            await _Maintenance();
+        }
+        catch (Exception e)
+        {
+            var dialog = new MessageDialogViewModel
+            {
+                Title = LocalizationConverter.Convert("splashScreen.unexpectedException"),
+                Message = LocalizationConverter.Convert("splashScreen.unexpectedExceptionMessage")
+            };
+            await ShowDialog.Handle(dialog);
+
+            App.Logger.Fatal($"Failed to start: {e}");
+            Environment.Exit(1);
+        }
 
         var vm = (MainWindowViewModel)((IClassicDesktopStyleApplicationLifetime)Avalonia.Application.Current!.ApplicationLifetime!).MainWindow!.DataContext!;
         vm.Child = new ShellView();
@@ -214,14 +229,14 @@ public class SplashScreenViewModel : ViewModelBase
                     steamId = Settings.Get<long>("SteamID");
                 }
         
-                await using (var command = new MySqlCommand("SELECT COUNT(id) AS count, reason FROM banlist WHERE steamid = @steamid;", connection))
+                await using (var command = new MySqlCommand("SELECT COUNT(id) AS count, MAX(reason) AS reason FROM banlist WHERE steamid = @steamid;", connection))
                 {
                     command.Parameters.AddWithValue("@steamid", steamId);
         
                     await using var reader = await command.ExecuteReaderAsync();
                     while (await reader.ReadAsync())
                     {
-                        if (reader.GetInt32("count") == 1)
+                        if (reader.GetInt32("count") > 0)
                         {
                             var vm = new MessageDialogViewModel
                             {
