@@ -198,22 +198,18 @@ namespace BeldeBex.Models
         }
         private async Task _GetRepository()
         {
-            Repository repository =
+            _repository =
                 await UpdaterClient.GetFromJsonAsync<Repository>(Url.Combine(DownloadUrl, "repository.json"),
                     Settings.JsonSerializerOptions);
-
-            _repository = repository;
 
             // rules.json is optional. Any failure keeps the earlier rules, which are empty at
             // first.
             try
             {
-                Dictionary<string, SynchronizeFileCheckMethod> rules =
+                _rules =
                     await UpdaterClient.GetFromJsonAsync<Dictionary<string, SynchronizeFileCheckMethod>>(
                         Url.Combine(DownloadUrl, "rules.json"),
                         Settings.JsonSerializerOptions);
-
-                _rules = rules;
             }
             catch
             {
@@ -285,7 +281,7 @@ namespace BeldeBex.Models
         private async Task _Update()
         {
             var downloadClient = new HttpClientDownloadWithProgress(UpdaterClient);
-            downloadClient.ProgressChanged += _Socket_ProgressChanged;
+            downloadClient.ProgressChanged += _DownloadClient_ProgressChanged;
 
             // Progress is published every 100 ms, and only if a handler was attached before this
             // step began.
@@ -324,7 +320,7 @@ namespace BeldeBex.Models
                 FileDownloadedName = _fileDownloadedName,
                 FileDownloadedTotalSize = _fileDownloadedTotalSize,
                 FileDownloadedProgress = _fileDownloadedProgress,
-                TotalProgress = (float)_sizeDownloaded / (float)_sizeToDownload,
+                TotalProgress = (float)_sizeDownloaded / _sizeToDownload,
                 TotalSizeDownloaded = _sizeDownloaded,
             });
         }
@@ -332,11 +328,11 @@ namespace BeldeBex.Models
         /// Stores the latest per-file figures and adds bytesRead to a running total across all
         /// files. A null size or percentage is stored as 0.
         /// </summary>
-        private void _Socket_ProgressChanged(long? totalFileSize,
-                                             long totalBytesDownloaded,
-                                             int bytesRead,
-                                             double? progressPercentage,
-                                             long downloadSpeed)
+        private void _DownloadClient_ProgressChanged(long? totalFileSize,
+                                                     long totalBytesDownloaded,
+                                                     int bytesRead,
+                                                     double? progressPercentage,
+                                                     long downloadSpeed)
         {
             _downloadSpeed = downloadSpeed;
             _fileDownloadedTotalSize = totalFileSize.GetValueOrDefault();
