@@ -153,16 +153,16 @@ namespace BeldeBex.ViewModels
                 {
                     // Ping covers only socket setup in Initialize, not the query round trip.
                     _pingSw.Restart();
-                    using var _serverQuery = new GameServer(_hostAndPort, AddressFamily.InterNetwork);
-                    _serverQuery.Initialize();
+                    using var serverQuery = new GameServer(_hostAndPort, AddressFamily.InterNetwork);
+                    serverQuery.Initialize();
                     _pingSw.Stop();
                     ServerPing = $"{_pingSw.ElapsedMilliseconds} ms";
                     // Rules are requested but never read; only Information fills the fields.
-                    await _serverQuery.PerformQueryAsync(SteamQueryA2SQuery.Information | SteamQueryA2SQuery.Players | SteamQueryA2SQuery.Rules);
-                    ServerGame = _serverQuery.Information.GameName;
-                    ServerMap = _serverQuery.Information.Map;
+                    await serverQuery.PerformQueryAsync(SteamQueryA2SQuery.Information | SteamQueryA2SQuery.Players | SteamQueryA2SQuery.Rules);
+                    ServerGame = serverQuery.Information.GameName;
+                    ServerMap = serverQuery.Information.Map;
                     // Shown as "online / max", for example "12 / 64".
-                    ServerPlayers = $"{_serverQuery.Information.OnlinePlayers} / {_serverQuery.Information.MaxPlayers}";
+                    ServerPlayers = $"{serverQuery.Information.OnlinePlayers} / {serverQuery.Information.MaxPlayers}";
                 }
                 catch (Exception)
                 {
