@@ -79,8 +79,7 @@ namespace BeldeBex.ViewModels
             get
             {
                 AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
-                string name = "RELEASE";
-                return $"Author: Alex Martin (Nova), this application is protected by the French Copyright © law {Environment.NewLine}{assemblyName.Version} | {assemblyName.ProcessorArchitecture.ToString().ToUpper()} | {name}";
+                return $"Author: Alex Martin (Nova), this application is protected by the French Copyright © law {Environment.NewLine}{assemblyName.Version} | {assemblyName.ProcessorArchitecture.ToString().ToUpper()} | RELEASE";
             }
         }
 
